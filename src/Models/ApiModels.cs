@@ -149,3 +149,56 @@ public sealed class MessageResponse
 {
     public string Message { get; set; } = string.Empty;
 }
+
+public sealed class LoginResponse
+{
+    public string Token { get; set; } = string.Empty;
+    public UserDto User { get; set; } = new();
+}
+
+public sealed class UserDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+}
+
+public sealed class CollectionResponse<T>
+{
+    public List<T> Data { get; set; } = [];
+}
+
+public sealed class ClassroomDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+}
+
+public sealed class StudentDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public int Score { get; set; }
+}
+
+public sealed class ScheduleEntryDto
+{
+    public int Weekday { get; set; }
+    public int Period { get; set; }
+    public string Subject { get; set; } = string.Empty;
+}
+
+public sealed class ClassroomDetailResponse
+{
+    public ClassroomDto Classroom { get; set; } = new();
+    public List<StudentDto> Students { get; set; } = [];
+    public List<ScheduleEntryDto> Schedule { get; set; } = [];
+    public List<AnnouncementDto> Announcements { get; set; } = [];
+    public List<ScoreReasonDto> ScoreReasons { get; set; } = [];
+    public RealtimeDto? Realtime { get; set; }
+}
+
+public sealed class ScheduleUpdateResponse
+{
+    public string Message { get; set; } = string.Empty;
+    public ScheduleEntryDto Entry { get; set; } = new();
+}
