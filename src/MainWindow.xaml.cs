@@ -39,9 +39,8 @@ public partial class MainWindow : Window
     {
         await RunAsync(async () =>
         {
-            var classrooms = await _apiClient.GetClassroomsAsync();
-            ClassroomListBox.ItemsSource = classrooms.Data;
-            return classrooms.Data.Count == 0 ? "当前账号没有任教的班级。" : "请选择班级。";
+            ClassroomListBox.ItemsSource = (await _apiClient.GetClassroomsAsync()).Data;
+            return "请选择班级。";
         });
     }
 
@@ -115,11 +114,6 @@ public partial class MainWindow : Window
             StatusText.Text = "星期和节次必须是整数。";
             return;
         }
-        if (subject.Length == 0)
-        {
-            StatusText.Text = "请输入科目。";
-            return;
-        }
 
         await RunAsync(async () =>
         {
@@ -144,11 +138,6 @@ public partial class MainWindow : Window
         if (_classroom is not { } classroom || StudentListView.SelectedItem is not StudentDto student)
         {
             StatusText.Text = "请先选择班级和学生。";
-            return;
-        }
-        if (officeLabel.Length == 0)
-        {
-            StatusText.Text = "请输入叫号地点。";
             return;
         }
         if (ReadOptions(null) is not { } options)

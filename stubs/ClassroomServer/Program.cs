@@ -160,7 +160,7 @@ public static class Program
             {
                 return Error(404, "班级不存在。");
             }
-            AnnouncementRequest? body;
+            AnnouncementRequest body;
             string? attachmentName = null;
             if (http.Request.HasFormContentType)
             {
@@ -180,11 +180,7 @@ public static class Program
             }
             else
             {
-                body = await http.Request.ReadFromJsonAsync<AnnouncementRequest>();
-            }
-            if (body is null)
-            {
-                return Error(422, "请求内容有误。");
+                body = (await http.Request.ReadFromJsonAsync<AnnouncementRequest>())!;
             }
 
             var isCall = body.Type == "call";
@@ -262,15 +258,12 @@ public static class Program
             return Results.Ok(new
             {
                 version = app.Configuration["Update:Version"],
-                release_notes = app.Configuration["Update:ReleaseNotes"],
                 force = app.Configuration.GetValue<bool>("Update:Force"),
                 download_url = $"{request.Scheme}://{request.Host}/api/v1/updates/teacher/package",
                 sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant()
             });
         });
-        api.MapGet("v1/updates/teacher/package", () => string.IsNullOrEmpty(package)
-            ? Error(404, "没有可下载的更新包。")
-            : Results.File(Path.GetFullPath(package), "application/zip"));
+        api.MapGet("v1/updates/teacher/package", () => Results.File(Path.GetFullPath(package!), "application/zip"));
 
         return app;
     }
@@ -282,7 +275,7 @@ public record Classroom(long Id, string Name, long TeacherId);
 
 public record ScoreReason(long Id, string Name, int DefaultDelta);
 
-public record LoginRequest(string? Account, string? Password, string? DeviceName);
+public record LoginRequest(string? Account, string? Password);
 
 public record ScoreRequest(int Score);
 

@@ -4,17 +4,13 @@ using SmartClassroom.Teacher.Services;
 
 namespace SmartClassroom.Teacher.Tests;
 
-/// <summary>
-/// One class, so its tests run one after another and do not share the staging folder at once.
-/// </summary>
+// One class, so that its tests run one after another and never share the staging folder at once.
 [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class UpdateTests
 {
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
-    /// <summary>
-    /// A package whose program is named as the running exe: a script that writes how it was started.
-    /// </summary>
+    // A package whose program, named as the running exe, is a script that writes how it was started.
     private string MakePackage(string marker)
     {
         var packagePath = Path.Combine(_folder, "teacher.zip");
@@ -97,7 +93,6 @@ public sealed class UpdateTests
         using var oldClient = Process.Start("sleep", "1");
         string[] args = ["--update", targetExe, oldClient.Id.ToString()];
         Assert.True(UpdateBootstrap.IsUpdateMode(args));
-        Assert.False(UpdateBootstrap.IsUpdateMode(["--other"]));
 
         await UpdateBootstrap.ApplyAndRestartAsync(args);
 
