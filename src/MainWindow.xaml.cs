@@ -13,9 +13,9 @@ public partial class MainWindow : Window
     private readonly ApiClient _apiClient;
     private readonly SettingsService _settingsService;
     private readonly AppSettings _settings;
-    private readonly ObservableCollection<StudentDto> _students = [];
-    private readonly ObservableCollection<ScheduleEntryDto> _schedule = [];
-    private readonly ObservableCollection<AnnouncementDto> _announcements = [];
+    private ObservableCollection<StudentDto> _students = [];
+    private ObservableCollection<ScheduleEntryDto> _schedule = [];
+    private ObservableCollection<AnnouncementDto> _announcements = [];
     private ClassroomDto? _classroom;
     private bool _returningToLogin;
 
@@ -27,9 +27,6 @@ public partial class MainWindow : Window
         _settings = settings;
         TeacherNameText.Text = "当前教师：" + user.Name;
         OfficeLabelTextBox.Text = settings.OfficeLabel;
-        StudentListView.ItemsSource = _students;
-        ScheduleListView.ItemsSource = _schedule;
-        AnnouncementListView.ItemsSource = _announcements;
         // Raised from a request's continuation; the login page is opened on the UI thread.
         _apiClient.AuthenticationExpired += (_, _) =>
             Dispatcher.BeginInvoke(() => ReturnToLogin("登录状态已失效，请重新登录。"));
@@ -55,9 +52,9 @@ public partial class MainWindow : Window
         {
             var detail = await _apiClient.GetClassroomAsync(classroom.Id);
             _classroom = detail.Classroom;
-            Fill(_students, detail.Students);
-            Fill(_schedule, detail.Schedule);
-            Fill(_announcements, detail.Announcements);
+            StudentListView.ItemsSource = _students = new(detail.Students);
+            ScheduleListView.ItemsSource = _schedule = new(detail.Schedule);
+            AnnouncementListView.ItemsSource = _announcements = new(detail.Announcements);
             ScoreReasonComboBox.ItemsSource = detail.ScoreReasons;
             return "已打开班级：" + detail.Classroom.Name;
         });
@@ -234,10 +231,6 @@ public partial class MainWindow : Window
 
     private void Window_OnClosed(object? sender, EventArgs e) => _apiClient.Dispose();
 
-    /// <summary>
-    /// Reads the announcement inputs; a number or time that does not parse is said in the status
-    /// line and gives null.
-    /// </summary>
     private AnnouncementOptions? ReadOptions(string? attachmentPath)
     {
         if (!int.TryParse(DurationTextBox.Text.Trim(), out var duration) || !int.TryParse(RepeatCountTextBox.Text.Trim(), out var repeatCount))
@@ -268,9 +261,6 @@ public partial class MainWindow : Window
         };
     }
 
-    /// <summary>
-    /// Runs one server call and shows its message, or its error as LoginWindow shows them.
-    /// </summary>
     private async Task RunAsync(Func<Task<string>> call)
     {
         try
@@ -303,14 +293,5 @@ public partial class MainWindow : Window
         Application.Current.MainWindow = login;
         login.Show();
         Close();
-    }
-
-    private static void Fill<T>(ObservableCollection<T> target, IEnumerable<T> items)
-    {
-        target.Clear();
-        foreach (var item in items)
-        {
-            target.Add(item);
-        }
     }
 }

@@ -4,9 +4,6 @@ namespace SmartClassroom.Teacher.Services;
 
 public sealed class AppSettings
 {
-    /// <summary>
-    /// Empty until the first login, so the login page asks for it.
-    /// </summary>
     public string ServerUrl { get; set; } = string.Empty;
     public string OfficeLabel { get; set; } = string.Empty;
 }

@@ -11,10 +11,6 @@ public static class Program
 {
     public static void Main(string[] args) => Create(args).Run();
 
-    /// <summary>
-    /// Builds the server with fresh seed data; `--Update:Package=… --Update:Version=… --Update:Force=…`
-    /// sets the update feed.
-    /// </summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);

@@ -20,9 +20,6 @@ internal sealed class StubServer : IAsyncDisposable
         return new StubServer(app);
     }
 
-    /// <summary>
-    /// Waits up to ten seconds for a program started by the code under test to write the file.
-    /// </summary>
     public static async Task<string> WaitForFileAsync(string path)
     {
         for (var i = 0; i < 100 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++)

@@ -53,34 +53,26 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task Download_ReachesAHundred_StagesThePackage_AndStartsItsProgram()
-    {
-        var marker = Path.Combine(_folder, "started.txt");
-        await using var server = await StubServer.StartAsync($"--Update:Package={MakePackage(marker)}", "--Update:Version=0.4.0");
-        var service = new UpdateService($"{server.Url}/api/v1");
-        var progress = new ProgressRecorder();
-
-        await service.DownloadAndLaunchInstallerAsync((await service.CheckAsync())!, progress, CancellationToken.None);
-
-        Assert.Equal(100, progress.Values.Last());
-        var started = (await StubServer.WaitForFileAsync(marker)).Split(' ');
-        Assert.Equal(["--update", Environment.ProcessPath!, Environment.ProcessId.ToString()], started[1..]);
-        Assert.Equal("新版本", File.ReadAllText(Path.Combine(Path.GetDirectoryName(started[0])!, "readme.txt")));
-    }
-
-    [Fact]
-    public async Task Download_WithAHashThatDoesNotMatch_ThrowsAndStartsNothing()
+    public async Task Download_WithAWrongHashStartsNothing_ElseReachesAHundredAndStartsTheStagedProgram()
     {
         var marker = Path.Combine(_folder, "started.txt");
         await using var server = await StubServer.StartAsync($"--Update:Package={MakePackage(marker)}", "--Update:Version=0.4.0");
         var service = new UpdateService($"{server.Url}/api/v1");
         var manifest = (await service.CheckAsync())!;
+        var sha256 = manifest.Sha256;
         manifest.Sha256 = new string('0', 64);
-
         var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
             service.DownloadAndLaunchInstallerAsync(manifest, new ProgressRecorder(), CancellationToken.None));
         Assert.Contains("校验失败", error.Message);
         Assert.False(File.Exists(marker));
+
+        manifest.Sha256 = sha256;
+        var progress = new ProgressRecorder();
+        await service.DownloadAndLaunchInstallerAsync(manifest, progress, CancellationToken.None);
+        Assert.Equal(100, progress.Values.Last());
+        var started = (await StubServer.WaitForFileAsync(marker)).Split(' ');
+        Assert.Equal(["--update", Environment.ProcessPath!, Environment.ProcessId.ToString()], started[1..]);
+        Assert.Equal("新版本", File.ReadAllText(Path.Combine(Path.GetDirectoryName(started[0])!, "readme.txt")));
     }
 
     [Fact]
