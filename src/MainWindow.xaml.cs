@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Net.Http;
+using System.Net.WebSockets;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -17,6 +18,7 @@ public partial class MainWindow : Window
     private ObservableCollection<ScheduleEntryDto> _schedule = [];
     private ObservableCollection<AnnouncementDto> _announcements = [];
     private ClassroomDto? _classroom;
+    private RealtimeClient? _realtime;
     private bool _returningToLogin;
 
     public MainWindow(ApiClient apiClient, UserDto user, SettingsService settingsService, AppSettings settings)
@@ -56,6 +58,21 @@ public partial class MainWindow : Window
             ScheduleListView.ItemsSource = _schedule = new(detail.Schedule);
             AnnouncementListView.ItemsSource = _announcements = new(detail.Announcements);
             ScoreReasonComboBox.ItemsSource = detail.ScoreReasons;
+            // One realtime connection, for the open classroom only.
+            _realtime?.Dispose();
+            _realtime = new RealtimeClient();
+            _realtime.AnnouncementUpdated += (_, update) => Dispatcher.BeginInvoke(() =>
+            {
+                if (_announcements.FirstOrDefault(a => a.Id == update.Id) is { } row)
+                {
+                    row.Status = update.Status;
+                    row.AcknowledgedAt = update.AcknowledgedAt;
+                }
+            });
+            if (detail.Realtime != null)
+            {
+                await _realtime.ConnectAsync(detail.Realtime);
+            }
             return "已打开班级：" + detail.Classroom.Name;
         });
     }
@@ -229,7 +246,11 @@ public partial class MainWindow : Window
         });
     }
 
-    private void Window_OnClosed(object? sender, EventArgs e) => _apiClient.Dispose();
+    private void Window_OnClosed(object? sender, EventArgs e)
+    {
+        _realtime?.Dispose();
+        _apiClient.Dispose();
+    }
 
     private AnnouncementOptions? ReadOptions(string? attachmentPath)
     {
@@ -278,6 +299,10 @@ public partial class MainWindow : Window
         catch (TaskCanceledException)
         {
             StatusText.Text = "连接服务器超时，请稍后重试。";
+        }
+        catch (Exception exception) when (exception is WebSocketException or TimeoutException)
+        {
+            StatusText.Text = "无法连接实时通知，消息的反馈状态不会自动刷新。";
         }
     }
 

@@ -1,6 +1,9 @@
 // Stand-in for the classroom server and the classroom display, for running the teacher client and
-// its tests without the real server: the desktop API and the update feed over in-memory seed data.
+// its tests without the real server: the desktop API, the update feed, the realtime push (the part of
+// Pusher protocol 7 that the client uses) and the display's acknowledgement, over in-memory seed data.
 // It is not the real server; everything it knows is lost when it stops.
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -9,6 +12,8 @@ namespace ClassroomServer;
 
 public static class Program
 {
+    private const string AppKey = "classroom-stub";
+
     public static void Main(string[] args) => Create(args).Run();
 
     public static WebApplication Create(string[] args)
@@ -17,6 +22,7 @@ public static class Program
         builder.Services.ConfigureHttpJsonOptions(options =>
             options.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         var app = builder.Build();
+        app.UseWebSockets();
 
         var teachers = new List<Teacher> { new(1, "王老师", "wang", "123456"), new(2, "李老师", "li", "123456") };
         var classrooms = new List<Classroom> { new(1, "三年级一班", 1), new(2, "三年级二班", 1), new(3, "四年级一班", 2) };
@@ -108,7 +114,8 @@ public static class Program
                 students = students.Where(s => s.ClassroomId == id).ToList(),
                 schedule = schedule.Where(e => e.ClassroomId == id).OrderBy(e => e.Weekday).ThenBy(e => e.Period).ToList(),
                 announcements = announcements.Where(a => a.ClassroomId == id).OrderByDescending(a => a.Id).ToList(),
-                score_reasons = scoreReasons
+                score_reasons = scoreReasons,
+                realtime = new { app_key = AppKey, websocket_url = $"{(http.Request.IsHttps ? "wss" : "ws")}://{http.Request.Host}", channel = $"classroom.{id}" }
             });
         });
 
@@ -241,6 +248,83 @@ public static class Program
             }
             var removed = announcements.RemoveAll(a => a.ClassroomId == id);
             return Results.Ok(new { message = $"已清空 {removed} 条消息。" });
+        });
+
+        // The channel each open realtime socket has subscribed to; one message is sent at a time.
+        var channels = new ConcurrentDictionary<WebSocket, string>();
+        var sending = new SemaphoreSlim(1, 1);
+        async Task SendAsync(WebSocket socket, object message)
+        {
+            await sending.WaitAsync();
+            try
+            {
+                await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, default);
+            }
+            finally
+            {
+                sending.Release();
+            }
+        }
+
+        app.Map("app/{appKey}", async (string appKey, HttpContext http) =>
+        {
+            if (appKey != AppKey || !http.WebSockets.IsWebSocketRequest)
+            {
+                return Error(404, "实时通道不存在。");
+            }
+            using var socket = await http.WebSockets.AcceptWebSocketAsync();
+            await SendAsync(socket, new { @event = "pusher:connection_established", data = "{\"socket_id\":\"1.1\",\"activity_timeout\":120}" });
+            var buffer = new byte[4096];
+            try
+            {
+                WebSocketReceiveResult received;
+                while ((received = await socket.ReceiveAsync(buffer, http.RequestAborted)).MessageType != WebSocketMessageType.Close)
+                {
+                    using var message = JsonDocument.Parse(buffer.AsMemory(0, received.Count));
+                    var name = message.RootElement.GetProperty("event").GetString();
+                    if (name == "pusher:subscribe")
+                    {
+                        var channel = message.RootElement.GetProperty("data").GetProperty("channel").GetString()!;
+                        channels[socket] = channel;
+                        await SendAsync(socket, new { @event = "pusher_internal:subscription_succeeded", channel, data = "{}" });
+                    }
+                    else if (name == "pusher:ping")
+                    {
+                        await SendAsync(socket, new { @event = "pusher:pong", data = "{}" });
+                    }
+                }
+            }
+            catch (Exception exception) when (exception is WebSocketException or OperationCanceledException)
+            {
+                // The client went away without closing.
+            }
+            channels.TryRemove(socket, out _);
+            return Results.Empty;
+        });
+
+        api.MapPost("display/v1/announcements/{id:long}/acknowledge", async (long id) =>
+        {
+            var announcement = announcements.FirstOrDefault(a => a.Id == id);
+            if (announcement is null)
+            {
+                return Error(404, "消息不存在。");
+            }
+            announcement.AcknowledgedAt = DateTimeOffset.Now;
+            announcement.Status = "acknowledged";
+            var push = new
+            {
+                @event = "announcement.updated",
+                channel = $"classroom.{announcement.ClassroomId}",
+                data = JsonSerializer.Serialize(announcement, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })
+            };
+            foreach (var (socket, channel) in channels)
+            {
+                if (channel == push.channel)
+                {
+                    await SendAsync(socket, push);
+                }
+            }
+            return Results.Ok(new { message = "已确认收到。", announcement });
         });
 
         var package = app.Configuration["Update:Package"];
