@@ -3,6 +3,8 @@
 // Pusher protocol 7 that the client uses) and the display's acknowledgement, over in-memory seed data.
 // It is not the real server; everything it knows is lost when it stops.
 using System.Collections.Concurrent;
+using Microsoft.AspNetCore.Http.Json;
+using Microsoft.Extensions.Options;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -302,7 +304,7 @@ public static class Program
             return Results.Empty;
         });
 
-        api.MapPost("display/v1/announcements/{id:long}/acknowledge", async (long id) =>
+        api.MapPost("display/v1/announcements/{id:long}/acknowledge", async (long id, IOptions<JsonOptions> json) =>
         {
             var announcement = announcements.FirstOrDefault(a => a.Id == id);
             if (announcement is null)
@@ -315,7 +317,7 @@ public static class Program
             {
                 @event = "announcement.updated",
                 channel = $"classroom.{announcement.ClassroomId}",
-                data = JsonSerializer.Serialize(announcement, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })
+                data = JsonSerializer.Serialize(announcement, json.Value.SerializerOptions)
             };
             foreach (var (socket, channel) in channels)
             {
