@@ -52,6 +52,7 @@ public partial class App : Application
             var manifest = await updater.CheckAsync();
             if (manifest != null)
             {
+                ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 var updateWindow = new UpdateWindow(updater, manifest);
                 MainWindow = updateWindow;
                 updateWindow.ShowDialog();
@@ -82,6 +83,7 @@ public partial class App : Application
         // login page.
         var login = new LoginWindow(_settingsService);
         MainWindow = login;
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         login.Show();
     }
 }

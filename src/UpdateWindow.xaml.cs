@@ -90,7 +90,11 @@ public partial class UpdateWindow : Window
         }
     }
 
-    private void LaterButton_OnClick(object sender, RoutedEventArgs e) => RequestClose();
+    private void LaterButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (_installing && !_manifest.Force) _downloadCancellation?.Cancel();
+        else RequestClose();
+    }
 
     private void CloseButton_OnClick(object sender, RoutedEventArgs e) => RequestClose();
 

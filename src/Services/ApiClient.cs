@@ -238,11 +238,11 @@ public sealed class ApiClient : IDisposable
             if (document.RootElement.TryGetProperty("message", out var message))
             {
                 // If "message" is not a string, for example a number, GetString throws
-                // InvalidOperationException, which is not caught here.
+                // InvalidOperationException, which is swallowed below too.
                 return message.GetString();
             }
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
         }
         return null;

@@ -5,8 +5,8 @@ using SmartClassroom.Teacher.Models;
 namespace SmartClassroom.Teacher.Services;
 
 /// <summary>
-/// Listens on a classroom's realtime channel (the part of Pusher protocol 7 that the server uses)
-/// and raises AnnouncementUpdated for each announcement.updated push; disposing it closes the socket.
+/// Listens on a classroom's realtime channel (Pusher protocol 7) and raises AnnouncementUpdated
+/// for each announcement.updated push; disposing it closes the socket.
 /// </summary>
 public sealed class RealtimeClient : IDisposable
 {
