@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         _settings = settings;
         TeacherNameText.Text = "当前教师：" + user.Name;
         OfficeLabelTextBox.Text = settings.OfficeLabel;
-        // Raised from a request's continuation; the login page is opened on the UI thread.
+        // Raised off the UI thread, after a request.
         _apiClient.AuthenticationExpired += (_, _) =>
             Dispatcher.BeginInvoke(() => ReturnToLogin("登录状态已失效，请重新登录。"));
     }

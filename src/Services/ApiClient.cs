@@ -35,7 +35,7 @@ public sealed class ApiClient : IDisposable
             Timeout = TimeSpan.FromSeconds(20)
         };
         _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("SmartClassroom-Teacher/0.3.1");
+        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"SmartClassroom-Teacher/{UpdateService.CurrentVersion}");
     }
 
     public Uri BaseAddress => _httpClient.BaseAddress!;
